@@ -136,9 +136,9 @@ namespace SelvoLix
             sendFax.Sender = _senderEmail;
             sendFax.Subject = "Fax to " + faxNumbers;
             sendFax.Body = contents.ToString();
+            sendFax.AttachmentPath = fileName;
 
-            // The Email object is filled in here, but no send call is made on it in this method.
-            return true;
+            return sendFax.SendEmail();
         }
         
     }
