@@ -228,8 +228,7 @@ namespace LANSARA.Library.BizObjects
         /// </summary>
         private static bool QueueCall(string utilityId, Guid outageCallId, string callType, string code)
         {
-            var numbers = string.Join(";", UtilityCodeList.GetUtilityCodeList(utilityId).GetCodeExpression("RESTORALINFO", code)
-                .Split(';').Select(n => n.Trim()).Where(n => n.Length > 0));
+            var numbers = string.Join(";", SplitList(UtilityCodeList.GetUtilityCodeList(utilityId).GetCodeExpression("RESTORALINFO", code)));
             if (numbers.Length == 0)
                 return false;
 
@@ -237,6 +236,14 @@ namespace LANSARA.Library.BizObjects
                                     " values (@CallQueueId, @UtilityId, @OutageCallId, @CallType, @PhoneNumbers, @SubmittedDate, 'Queued')",
                 "@CallQueueId", Guid.NewGuid(), "@UtilityId", utilityId, "@OutageCallId", outageCallId,
                 "@CallType", callType, "@PhoneNumbers", numbers, "@SubmittedDate", DateTime.Now) > 0;
+        }
+
+        /// <summary>
+        /// The entries of a ';'-separated list of addresses or numbers, trimmed, without empty ones.
+        /// </summary>
+        internal static List<string> SplitList(string list)
+        {
+            return (list ?? string.Empty).Split(';').Select(a => a.Trim()).Where(a => a.Length > 0).ToList();
         }
 
         private static string GetExpressionPart(string expression, int index)
@@ -363,18 +370,13 @@ namespace LANSARA.Library.BizObjects
         {
             var email = new Email
             {
-                RecipientList = SplitAddresses(_recipient),
-                CopiedList = SplitAddresses(_copied),
+                RecipientList = EmailHelper.SplitList(_recipient),
+                CopiedList = EmailHelper.SplitList(_copied),
                 Sender = _sender,
                 Subject = _subject,
                 Body = _body
             };
             return email.SendEmail();
-        }
-
-        private static List<string> SplitAddresses(string addresses)
-        {
-            return (addresses ?? string.Empty).Split(';').Select(a => a.Trim()).Where(a => a.Length > 0).ToList();
         }
     }
 
