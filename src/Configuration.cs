@@ -29,8 +29,8 @@ namespace SelvoLix
         {
             var connectionString = GetConnectionString(connection);
 
-            // Matching is case-sensitive, so "data source=" in lower case is missed and the
-            // "server=" pattern is tried next.
+            // Keys match in any case, as in a connection string; "server=" is tried when there is
+            // no "Data Source=".
             var server = RegExMatchGroup(connectionString, "Data Source=([^;]+)(?:.*)");
 
             if (server.Length == 0)
@@ -99,7 +99,7 @@ namespace SelvoLix
         {
             // Group 1 stops at the next semicolon; for example "Data Source=db1;database=x" gives
             // "db1".
-            var m = Regex.Match(sourceText, patternText);
+            var m = Regex.Match(sourceText, patternText, RegexOptions.IgnoreCase);
             if (!m.Success)
                 return "";
 

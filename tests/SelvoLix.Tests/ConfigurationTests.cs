@@ -8,7 +8,7 @@ namespace SelvoLix.Tests
         [Fact]
         public void ConnectionInfoSplitsTheConfiguredString()
         {
-            foreach (var info in new[] { Configuration.GetDefaultConnectionInfo(), Configuration.GetConnectionInfo("LANSARALink") })
+            foreach (var info in new[] { Configuration.GetDefaultConnectionInfo(), Configuration.GetConnectionInfo("LANSARALink"), Configuration.GetConnectionInfo("MixedCase") })
             {
                 Assert.Equal("127.0.0.1,14330", info.ServerName);
                 Assert.Equal("LANSARALink", info.DatabaseName);
