@@ -32,6 +32,9 @@ namespace SelvoLix
                 try
                 {
                     process.Start();
+                    // Its output is read and dropped, so a full pipe never blocks the converter.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                 }
                 catch (Exception er)
                 {

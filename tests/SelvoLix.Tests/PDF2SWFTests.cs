@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SelvoLix.Tests
@@ -15,7 +16,11 @@ namespace SelvoLix.Tests
         {
             string work = Path.Combine(Path.GetTempPath(), "selvolix-pdf-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(work);
-            File.WriteAllText(Path.Combine(work, "report.pdf"), "%PDF-1.4\n1 0 obj << /Type /Catalog >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
+            // 2000 pages: the converter's page notices are more than a pipe's buffer holds.
+            var pages = new StringBuilder();
+            for (int page = 2; page <= 2001; page++)
+                pages.Append(page).Append(" 0 obj << /Type /Page >> endobj\n");
+            File.WriteAllText(Path.Combine(work, "report.pdf"), "%PDF-1.4\n1 0 obj << /Type /Catalog >> endobj\n" + pages + "trailer << /Root 1 0 R >>\n%%EOF\n");
 
             // Under Mono, File.Exists looks for a file literally named with the backslashes in the
             // current directory, while Process.Start runs ./C:/Program Files/SWFTools/pdf2swf.exe.
@@ -34,7 +39,9 @@ namespace SelvoLix.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(exe));
                 Symlink(stub, exe);
 
-                Assert.True(PDF2SWF.ConvertPDF("report.pdf", "report.swf", work));
+                var convert = Task.Run(() => PDF2SWF.ConvertPDF("report.pdf", "report.swf", work));
+                Assert.True(convert.Wait(TimeSpan.FromSeconds(30)), "pdf2swf did not finish");
+                Assert.True(convert.Result);
 
                 byte[] swf = File.ReadAllBytes(Path.Combine(work, "report.swf"));
                 Assert.Equal("FWS", Encoding.ASCII.GetString(swf, 0, 3));
