@@ -47,9 +47,10 @@ namespace SelvoLix
                 throw new Exception(process.StartInfo.FileName + " Not Found");
             }
             process.WaitForExit();
+            // A non-zero exit code means the tool wrote no SWF file.
+            bool converted = process.ExitCode == 0;
             process.Close();
-            // The return value is always true; the tool's exit code is not checked.
-            return true;
+            return converted;
         }
 
         private static string QuoteArgument(string value)
