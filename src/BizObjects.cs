@@ -536,12 +536,16 @@ namespace LANSARA.Library.BizObjects
         }
 
         /// <summary>
-        /// Inserts the note with the time entered, once.
+        /// Inserts the note with the time entered; saved again, it updates the outage it belongs to.
         /// </summary>
         internal void Save()
         {
             if (_saved)
+            {
+                Database.Execute("update Note set OutageID = @OutageID where NoteLogId = @NoteLogId",
+                    "@OutageID", _outageID, "@NoteLogId", _noteLogId);
                 return;
+            }
             Database.Execute("insert into Note (NoteLogId, UtilityId, EnteredByUtilityId, Source, UserName, Note, [Type], ServiceArea," +
                              " Location, LastChangeUserName, OutageID, EnteredDate) values (@NoteLogId, @UtilityId, @EnteredByUtilityId," +
                              " @Source, @UserName, @Note, @Type, @ServiceArea, @Location, @LastChangeUserName, @OutageID, @EnteredDate)",

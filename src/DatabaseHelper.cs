@@ -427,8 +427,8 @@ namespace SelvoLix
 
                                 var dispatch = new DispatchHelper.DispatchInfo(utilityId, "Auto Inital",
                                     DateTime.Now, SiteConfig.SiteId, false) { DispatchNote = n.Note };
-                                // The note is saved before grouping, so OutageID set later on the
-                                // saved note is not persisted by this method.
+                                // The note is saved before grouping and saved again once OutageID
+                                // is set.
                                 noteList.Add(n);
                                 noteList.Save();
 
@@ -460,6 +460,7 @@ namespace SelvoLix
                                     var groupids = new[] { rpse.RepairGroupId };
 
                                     n.OutageID = rpse.RepairGroupId;
+                                    noteList.Save();
                                     DispatchHelper.InitialDispatch(groupids, dispatch, "Auto Inital");
                                     var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, rpse.RepairGroupId);
                                     assigned.SaveLocation(); 
@@ -566,6 +567,7 @@ namespace SelvoLix
                                     var groupids = new[] { rpse.RepairGroupId };
 
                                     n.OutageID = rpse.RepairGroupId;
+                                    noteList.Save();
                                     DispatchHelper.InitialDispatch(groupids, dispatch, "Auto Inital");
 
                                     var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, rpse.RepairGroupId);
