@@ -99,10 +99,9 @@ namespace SelvoLix
         public bool ConnectToDb(string server, string database, string user, string password, bool trustedConnection, int timeout)
         {
             _isManual = true;
-            // Values are concatenated without escaping, so a semicolon in any argument breaks the
-            // resulting string.
-            _connection = @"user id=" + user + ";password=" + password + "; server=" + server + ";Trusted_Connection="
-                + trustedConnection.ToString().ToLower() + ";database=" + database + ";connection timeout=" + timeout;
+            // The builder quotes each value, so a semicolon in any argument stays part of it.
+            _connection = new SqlConnectionStringBuilder { UserID = user, Password = password, DataSource = server,
+                IntegratedSecurity = trustedConnection, InitialCatalog = database, ConnectTimeout = timeout }.ConnectionString;
             return ConnectToDb();
         }
 
