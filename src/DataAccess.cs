@@ -173,8 +173,9 @@ namespace SelvoLix
         public bool runDatabaseUpdateFile(string networkPath)
         {
             System.IO.FileInfo file = new System.IO.FileInfo(networkPath);
-            // The reader is never closed, so the file handle stays open until it is collected.
-            string script = file.OpenText().ReadToEnd();
+            string script;
+            using (System.IO.StreamReader reader = file.OpenText())
+                script = reader.ReadToEnd();
             try
             {
                 // The whole script runs as one batch, so GO separators are not supported; any
