@@ -382,6 +382,7 @@ namespace SelvoLix
          public void Dispose()
        {
            Dispose(true);
+           GC.SuppressFinalize(this);
        }
 
        /// <summary>
@@ -389,8 +390,8 @@ namespace SelvoLix
        /// </summary>
        ~DataAccess()
        {
-           // Runs from the finalizer with disposing set to false, yet it still closes the managed
-           // connection.
+           // Runs from the finalizer with disposing set to false, so the managed connection is
+           // left to its own finalizer.
            Dispose(false);
        }
 
@@ -403,7 +404,7 @@ namespace SelvoLix
            // Close errors are swallowed so disposing never throws.
            try
            {
-               if (_sqlConnection != null)
+               if (disposing && _sqlConnection != null)
                    _sqlConnection.Close();
            }
            catch
