@@ -658,15 +658,14 @@ namespace SelvoLix
         /// <summary>
         /// True when notifications should be skipped for this call type. The three Exclude codes
         /// turn on skipping for new, repeat and restored-ticket calls, and the non-outage types are
-        /// always skipped. A null value throws unless ExcludeNewOutage is set, and even then it
-        /// throws for the first comparison.
+        /// always skipped. A null value throws unless ExcludeNewOutage is set.
         /// </summary>
         public static bool ExceptionDoNotSend(string utilityId, string outageCallTypeValue)
         {
             var Utility_Code_List = UtilityCodeList.GetUtilityCodeList(utilityId);
 
             if (Utility_Code_List.CodeExists("RESTORALINFO", "ExcludeNewOutage"))
-                if (outageCallTypeValue.Equals("NEW") || outageCallTypeValue.Equals("New Outage") || string.IsNullOrWhiteSpace(outageCallTypeValue))
+                if (string.IsNullOrWhiteSpace(outageCallTypeValue) || outageCallTypeValue.Equals("NEW") || outageCallTypeValue.Equals("New Outage"))
                     return true;
 
             if (Utility_Code_List.CodeExists("RESTORALINFO", "ExcludeRepeatCall"))
