@@ -43,9 +43,8 @@ namespace SelvoLix
             SqlCommand sCmd = new SqlCommand(cmd);
             sCmd.Parameters.AddWithValue("@UtilityID", (object)UtilityID ?? DBNull.Value);
             DataAccess dac = new DataAccess("LANSARALink");
-            // The DataAccess here is never disposed, so its connection stays open until it is
-            // finalized.
             DataTableReader dtr = dac.runSqlCommand(sCmd).CreateDataReader();
+            dac.Dispose();
 
             // When no row matches, every field stays null.
             if (dtr.Read())
