@@ -92,10 +92,10 @@ namespace SelvoLix
 
             StringBuilder contents = new StringBuilder();
             
-            // An empty or null list returns false after the copy was made, so the copied file
-            // stays behind.
+            // An empty or null list returns false and deletes the copy just made.
             if (_faxList == null || _faxList.Count == 0)
             {
+                File.Delete(fileName);
                 return false; 
             }
             // Commas separate fields in the header line, so they become semicolons here; for
