@@ -100,8 +100,8 @@ namespace SelvoLix
             }
             // Commas separate fields in the header line, so they become semicolons here; for
             // example "Smith, J" is written as "Smith; J".
-            _recipientName = _recipientName.Replace(",", ";");
-            _recipientCompany = _recipientCompany.Replace(",", ";");
+            _recipientName = (_recipientName ?? string.Empty).Replace(",", ";");
+            _recipientCompany = (_recipientCompany ?? string.Empty).Replace(",", ";");
             foreach (string faxNumber in _faxList)
             {
                 string fn = faxNumber.Trim();
