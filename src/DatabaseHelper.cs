@@ -262,9 +262,8 @@ namespace SelvoLix
                             var copied = EmailHelper.GetCopiedCrew(CrewExpression);
                             var body = EmailHelper.GetMessageCrew(CrewExpression, currentUtility.UtilityID);
 
-                            // Nothing past this point runs unless there are recipients and a body;
-                            // the subject check is always true.
-                            if (recipients.Length > 0 && "New Outage Call LANSARA".Length > 0 && body.Length > 0)
+                            // Nothing past this point runs unless there are recipients and a body.
+                            if (recipients.Length > 0 && body.Length > 0)
                             {
                                 var em = EmailMessageEdit.NewEmailMessageEdit();
                                 em.Sender = "mailbox@outage-notify.example";
@@ -705,7 +704,7 @@ namespace SelvoLix
                     var recipients = EmailHelper.GetRecipientCrew(KeyExpression);
                     var copied = EmailHelper.GetCopiedCrew(KeyExpression);
 
-                    if (recipients.Length > 0 && "OMS Outage Call for Key Account".Length > 0 && body.Length > 0)
+                    if (recipients.Length > 0 && body.Length > 0)
                     {
                         var em = EmailMessageEdit.NewEmailMessageEdit();
                         em.Sender = "mailbox@outage-notify.example";
@@ -736,7 +735,7 @@ namespace SelvoLix
                     var recipients = EmailHelper.GetRecipientCrew(UrgentExpression);
                     var copied = EmailHelper.GetCopiedCrew(UrgentExpression);
 
-                    if (recipients.Length > 0 && "LANSARA Outage Call for Urgent Account".Length > 0 && body.Length > 0)
+                    if (recipients.Length > 0 && body.Length > 0)
                     {
                         var em = EmailMessageEdit.NewEmailMessageEdit();
                         em.Sender = "mailbox@outage-notify.example";
