@@ -249,9 +249,8 @@ namespace SelvoLix
                 {
                     if (EmailHelper.IsInitialOutageCall(OutageCallID, currentUtility.UtilityID))
                     {
-                        CallSchedulEdit Call_Report;
-                        Call_Report = CallSchedulEditList.GetCallScheduleEdit(currentUtility.UtilityID, true, true, false, "Dispatched", true, "LinemanDispatch");
-                        if (Call_Report.IsTimeToSend(DateTime.Now))
+                        var crewSchedule = CallSchedulEditList.GetCallScheduleEdit(currentUtility.UtilityID, true, true, false, "Dispatched", true, "LinemanDispatch");
+                        if (crewSchedule.IsTimeToSend(DateTime.Now))
                         {
                         
 
@@ -391,9 +390,8 @@ namespace SelvoLix
 
                     if (IsTheFirstCall(utilityId))
                     {
-                        CallSchedulEdit Crew_Report;
-                        Crew_Report = CallSchedulEditList.GetCallScheduleEdit(utilityId, true, true, false, "Dispatched", true, "Lineman Autodial");
-                        if (Crew_Report.IsTimeToSend(DateTime.Now))
+                        var crewSchedule = CallSchedulEditList.GetCallScheduleEdit(utilityId, true, true, false, "Dispatched", true, "Lineman Autodial");
+                        if (crewSchedule.IsTimeToSend(DateTime.Now))
                         {
 
 
@@ -505,9 +503,8 @@ namespace SelvoLix
 
                     if (EmailHelper.IsInitialOutageCall(OutageCallID, utilityId))
                     {
-                        CallSchedulEdit Dispatcher_Report;
-                        Dispatcher_Report = CallSchedulEditList.GetCallScheduleEdit(utilityId, true, true, false, "Dispatched", true, "Dispatcher Autodial");
-                        if (Dispatcher_Report.IsTimeToSend(DateTime.Now))
+                        var dispatcherSchedule = CallSchedulEditList.GetCallScheduleEdit(utilityId, true, true, false, "Dispatched", true, "Dispatcher Autodial");
+                        if (dispatcherSchedule.IsTimeToSend(DateTime.Now))
                         {
 
 
