@@ -302,43 +302,37 @@ namespace SelvoLix
                                 n.LastChangeUserName = "Auto Inital";
 
 
-                                RepairGroupEdit rpse;
-                                rpse = RepairGroupEdit.NewRepairGroupEdit();
-                                rpse.UtilityId = currentUtility.UtilityID;
-                                rpse.Active = "1";
-                                rpse.GroupNumber = UtilityHelper.GetNewGroupNumber(currentUtility.UtilityID);
+                                var repairGroup = RepairGroupEdit.NewRepairGroupEdit();
+                                repairGroup.UtilityId = currentUtility.UtilityID;
+                                repairGroup.Active = "1";
+                                repairGroup.GroupNumber = UtilityHelper.GetNewGroupNumber(currentUtility.UtilityID);
                                 // The group creation time is converted to the utility's local time
                                 // before it is formatted as a 12-hour text date.
-                                rpse.CreateDate = UtilityConfigList.ConvertTimeToUtility(currentUtility.UtilityID, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
-                                rpse.CreateUserName = "Auto Inital";
-                                rpse.GroupType = "I";
-                                rpse.LastChangeUserName = "Auto Inital";
+                                repairGroup.CreateDate = UtilityConfigList.ConvertTimeToUtility(currentUtility.UtilityID, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
+                                repairGroup.CreateUserName = "Auto Inital";
+                                repairGroup.GroupType = "I";
+                                repairGroup.LastChangeUserName = "Auto Inital";
 
                                 var rplist = RepairGroupEditList.NewRepairGroupEditList();
-                                rplist.Add(rpse);
+                                rplist.Add(repairGroup);
                                 // The group must be saved first so that RepairGroupId exists for
                                 // the grouping, the note and the location.
                                 rplist.Save();
 
-                                var theoutages = new[] { OutageCallID };
-
 
                                 var dispatch = new DispatchHelper.DispatchInfo(currentUtility.UtilityID, "Auto Inital",
                                     DateTime.Now, SiteConfig.SiteId, false) { DispatchNote = n.Note, DispatchNoteLogId = n.NoteLogId };
-                                DispatchHelper.GroupOutages(theoutages, rpse, dispatch);
-
-
-                                var groupids = new[] { rpse.RepairGroupId };
+                                DispatchHelper.GroupOutages(new[] { OutageCallID }, repairGroup, dispatch);
 
                                 // The note is linked to the repair group id, not to the outage
                                 // call id.
-                                n.OutageID = rpse.RepairGroupId;
+                                n.OutageID = repairGroup.RepairGroupId;
                                 noteList.Add(n);
                                 noteList.Save();
 
-                                DispatchHelper.InitialDispatch(groupids, dispatch, "Auto Inital");
+                                DispatchHelper.InitialDispatch(new[] { repairGroup.RepairGroupId }, dispatch, "Auto Inital");
                                 
-                                var assigned = new AssignLocation(currentUtility.UtilityID, omsEdit.ConsumerId, OutageCallID, rpse.RepairGroupId);
+                                var assigned = new AssignLocation(currentUtility.UtilityID, omsEdit.ConsumerId, OutageCallID, repairGroup.RepairGroupId);
                                 assigned.SaveLocation(); 
 
                                 var Dispatch_Instructions = currentUtility.DispatchInstructions;
@@ -433,33 +427,27 @@ namespace SelvoLix
                                 // belongs to one.
                                 if (!IsOutageCallGrouped(utilityId, OutageCallID))
                                 {
-                                    RepairGroupEdit rpse;
-                                    rpse = RepairGroupEdit.NewRepairGroupEdit();
-                                    rpse.UtilityId = utilityId;
-                                    rpse.Active = "1";
-                                    rpse.GroupNumber = UtilityHelper.GetNewGroupNumber(utilityId);
-                                    rpse.CreateDate = UtilityConfigList.ConvertTimeToUtility(utilityId, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
-                                    rpse.CreateUserName = "Auto Inital";
-                                    rpse.GroupType = "I";
-                                    rpse.LastChangeUserName = "Auto Inital";
+                                    var repairGroup = RepairGroupEdit.NewRepairGroupEdit();
+                                    repairGroup.UtilityId = utilityId;
+                                    repairGroup.Active = "1";
+                                    repairGroup.GroupNumber = UtilityHelper.GetNewGroupNumber(utilityId);
+                                    repairGroup.CreateDate = UtilityConfigList.ConvertTimeToUtility(utilityId, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
+                                    repairGroup.CreateUserName = "Auto Inital";
+                                    repairGroup.GroupType = "I";
+                                    repairGroup.LastChangeUserName = "Auto Inital";
 
                                     var rplist = RepairGroupEditList.NewRepairGroupEditList();
-                                    rplist.Add(rpse);
+                                    rplist.Add(repairGroup);
                                     rplist.Save();
 
-                                    var theoutages = new[] { OutageCallID };
 
 
+                                    DispatchHelper.GroupOutages(new[] { OutageCallID }, repairGroup, dispatch);
 
-                                    DispatchHelper.GroupOutages(theoutages, rpse, dispatch);
-
-
-                                    var groupids = new[] { rpse.RepairGroupId };
-
-                                    n.OutageID = rpse.RepairGroupId;
+                                    n.OutageID = repairGroup.RepairGroupId;
                                     noteList.Save();
-                                    DispatchHelper.InitialDispatch(groupids, dispatch, "Auto Inital");
-                                    var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, rpse.RepairGroupId);
+                                    DispatchHelper.InitialDispatch(new[] { repairGroup.RepairGroupId }, dispatch, "Auto Inital");
+                                    var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, repairGroup.RepairGroupId);
                                     assigned.SaveLocation(); 
 
                                 }
@@ -539,34 +527,28 @@ namespace SelvoLix
 
                                 if (!IsOutageCallGrouped(utilityId, OutageCallID))
                                 {
-                                    RepairGroupEdit rpse;
-                                    rpse = RepairGroupEdit.NewRepairGroupEdit();
-                                    rpse.UtilityId = utilityId;
-                                    rpse.Active = "1";
-                                    rpse.GroupNumber = UtilityHelper.GetNewGroupNumber(utilityId);
-                                    rpse.CreateDate = UtilityConfigList.ConvertTimeToUtility(utilityId, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
-                                    rpse.CreateUserName = "Auto Inital";
-                                    rpse.GroupType = "I";
-                                    rpse.LastChangeUserName = "Auto Inital";
+                                    var repairGroup = RepairGroupEdit.NewRepairGroupEdit();
+                                    repairGroup.UtilityId = utilityId;
+                                    repairGroup.Active = "1";
+                                    repairGroup.GroupNumber = UtilityHelper.GetNewGroupNumber(utilityId);
+                                    repairGroup.CreateDate = UtilityConfigList.ConvertTimeToUtility(utilityId, DateTime.Now).ToString("MM/dd/yyyy hh:mm:ss tt");
+                                    repairGroup.CreateUserName = "Auto Inital";
+                                    repairGroup.GroupType = "I";
+                                    repairGroup.LastChangeUserName = "Auto Inital";
 
                                     var rplist = RepairGroupEditList.NewRepairGroupEditList();
-                                    rplist.Add(rpse);
+                                    rplist.Add(repairGroup);
                                     rplist.Save();
 
-                                    var theoutages = new[] { OutageCallID };
 
 
+                                    DispatchHelper.GroupOutages(new[] { OutageCallID }, repairGroup, dispatch);
 
-                                    DispatchHelper.GroupOutages(theoutages, rpse, dispatch);
-
-
-                                    var groupids = new[] { rpse.RepairGroupId };
-
-                                    n.OutageID = rpse.RepairGroupId;
+                                    n.OutageID = repairGroup.RepairGroupId;
                                     noteList.Save();
-                                    DispatchHelper.InitialDispatch(groupids, dispatch, "Auto Inital");
+                                    DispatchHelper.InitialDispatch(new[] { repairGroup.RepairGroupId }, dispatch, "Auto Inital");
 
-                                    var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, rpse.RepairGroupId);
+                                    var assigned = new AssignLocation(utilityId, omsEdit.ConsumerId, OutageCallID, repairGroup.RepairGroupId);
                                     assigned.SaveLocation(); 
                                 }
 
