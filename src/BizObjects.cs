@@ -412,21 +412,6 @@ namespace LANSARA.Library.BizObjects
     }
 
     /// <summary>
-    /// The Consumer row of an account.
-    /// </summary>
-    public class ConsumerInfo
-    {
-        private DataRow _consumer;
-
-        public static ConsumerInfo GetConsumerInfo(string utilityId, string account, string consumerId)
-        {
-            var dt = Database.Query("select * from Consumer where UtilityId = @UtilityId and Account = @Account and ConsumerId = @ConsumerId",
-                "@UtilityId", utilityId ?? string.Empty, "@Account", account ?? string.Empty, "@ConsumerId", new Guid(consumerId));
-            return new ConsumerInfo { _consumer = dt.Rows.Count > 0 ? dt.Rows[0] : null };
-        }
-    }
-
-    /// <summary>
     /// Where a consumer's service is restored: its service area and location.
     /// </summary>
     public class RestoralInfo

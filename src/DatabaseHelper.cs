@@ -280,12 +280,6 @@ namespace SelvoLix
                             if (Crew_Auto_Initial)
                             {
                                 var omsEdit = OutageEdit.GetOutageCallEdit(OutageCallID);
-                                
-
-                                var cInfo =
-                                    ConsumerInfo.GetConsumerInfo(currentUtility.UtilityID, omsEdit.Account,
-                                        omsEdit.ConsumerId.ToString());
-
 
                                 var ri = RestoralInfo.GetRestoralInfo(currentUtility.UtilityID, omsEdit.Account);
 
@@ -374,14 +368,6 @@ namespace SelvoLix
 
                     var omsEdit = OutageEdit.GetOutageCallEdit(OutageCallID);
 
-
-                    var cInfo =
-                                ConsumerInfo.GetConsumerInfo(utilityId, omsEdit.Account,
-                                    omsEdit.ConsumerId.ToString());
-
-
-
-
                     if (IsTheFirstCall(utilityId))
                     {
                         var crewSchedule = CallSchedulEditList.GetCallScheduleEdit(utilityId, true, true, false, "Dispatched", true, "Lineman Autodial");
@@ -397,10 +383,6 @@ namespace SelvoLix
 
                             if (rtn)
                             {
-                                cInfo =
-                                ConsumerInfo.GetConsumerInfo(utilityId, omsEdit.Account,
-                                    omsEdit.ConsumerId.ToString());
-
                                 var ri = RestoralInfo.GetRestoralInfo(utilityId, omsEdit.Account);
 
                                 var noteList = NoteEditList.GetNoteEditList(utilityId);
