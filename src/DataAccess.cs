@@ -332,27 +332,26 @@ namespace SelvoLix
 
             DataTable dt = new DataTable();
 
-            int num = 0;
-            // success actually means "keep trying": the loop repeats while it is true.
-            bool success = true;
+            int attempts = 0;
+            bool keepTrying = true;
             do
             {
                 try
                 {
                     sqlAdapter.Fill(dt);
-                    success = false;
+                    keepTrying = false;
                 }
                 catch (Exception)
                 {
-                    num++;
+                    attempts++;
                     // With retries of 0 or 1 the first failure is rethrown at once; with 3 there
                     // are up to three attempts with two waits between them.
-                    if (num >= retries)
+                    if (attempts >= retries)
                         throw;
                     // Each retry waits two minutes on the calling thread.
                     Thread.Sleep(120000);
                 }
-            } while (success);
+            } while (keepTrying);
             return dt;
         }
 
@@ -366,11 +365,11 @@ namespace SelvoLix
             SqlCommand command = new SqlCommand(spName, _sqlConnection);
             command.CommandType = CommandType.StoredProcedure;
             SqlCommandBuilder.DeriveParameters(command);
-            foreach (SqlParameter prms in command.Parameters)
+            foreach (SqlParameter parameter in command.Parameters)
             {
-                prms.SourceVersion = DataRowVersion.Current;
+                parameter.SourceVersion = DataRowVersion.Current;
                 // The leading "@" is removed so parameter @Name maps to column Name.
-                prms.SourceColumn = Convert.ToString(prms.ParameterName).Remove(0, 1);
+                parameter.SourceColumn = parameter.ParameterName.Remove(0, 1);
             }
             return command;
         }
