@@ -35,7 +35,7 @@ namespace SelvoLix
             /// Gets Xml of a class/object
             /// </summary>
             /// <param name="Obj">Instance of Class to convert to Xml string</param>
-            /// <param name="ObjType">GetType of the object mostly you would use of(ok)</param>
+            /// <param name="ObjType">GetType of the object, or typeof of its class</param>
             /// <returns></returns>
             public static string ToXml(object Obj, Type ObjType)
             {
@@ -52,10 +52,10 @@ namespace SelvoLix
                 // byte-order mark; the two trims below remove both.
                 string retVal = Encoding.UTF8.GetString(ms.GetBuffer());
                 // Trimming up to the first "<" removes the BOM character.
-                retVal = retVal.Substring(retVal.IndexOf(Convert.ToChar("<")));
+                retVal = retVal.Substring(retVal.IndexOf('<'));
                 // Anything after the last ">" is cut off, including trailing zero characters from
                 // the buffer.
-                retVal = retVal.Substring(0, retVal.LastIndexOf(Convert.ToChar(">")) + 1);
+                retVal = retVal.Substring(0, retVal.LastIndexOf('>') + 1);
                 return retVal;
             }
 
