@@ -108,8 +108,7 @@ namespace SelvoLix
                 // Accepts a top-level domain of 2 to 4 letters or a bracketed IPv4 address. A
                 // longer top-level domain such as ".travel" is rejected.
                 var regex = new Regex(@"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$");
-                var possibleEmail = r;
-                if (!regex.IsMatch(possibleEmail))
+                if (!regex.IsMatch(r))
                 {
                     rtn = false;
                     break;

@@ -22,7 +22,7 @@ namespace SelvoLix
         {
             // The path is mapped through the current HTTP context, so this only works inside a web
             // request.
-            ModuleInfo.FileList myfilelist = new ModuleInfo.FileList(HttpContext.Current.Server.MapPath("/Modules"));
+            FileList myfilelist = new FileList(HttpContext.Current.Server.MapPath("/Modules"));
 
             return myfilelist.Files.Select(f => new LANSARAModule()
             {

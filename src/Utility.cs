@@ -91,8 +91,7 @@ namespace SelvoLix
             DataTableReader dtr = dTable.CreateDataReader();
             while (dtr.Read())
             {
-                Utility utl = new Utility(dtr);
-                list.Add(utl);
+                list.Add(new Utility(dtr));
             }
             return list;
         }
